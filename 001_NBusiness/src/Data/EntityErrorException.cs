@@ -32,7 +32,9 @@ namespace NBusiness.Data
         protected EntityErrorException(SerializationInfo info,
            StreamingContext context)
            : base(info, context)
-        { }
+        {
+            _originalException = (Exception)info.GetValue("_originalException", typeof(Exception));
+        }
 
         public EntityErrorException(string message,
             Exception innerException, Exception originalException)

@@ -44,7 +44,7 @@ namespace NBusiness.CodeDom.Compiler
 		/// </summary>
 		/// <param name="info">The data for serializing or deserializing the exception.</param>
 		/// <param name="context">The destination context for the serialization.</param>
-		protected EntityCompilationException( SerializationInfo info, StreamingContext context ) : base( info, context ) {}
+		protected EntityCompilationException( SerializationInfo info, StreamingContext context ) : base( info, context ) { this._element = (EntityElement)info.GetValue( "_element", typeof(EntityElement) ); }
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="EntityCompilationException"/> class.

@@ -1,0 +1,82 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Configuration;
+using System.Data.Common;
+using System.IO;
+using System.Reflection;
+using NBusiness.CodeDom.Compiler;
+using NBusiness.Data;
+using NBusiness.ESharp.Compiler;
+using Xunit;
+
+// The tests share one SQLite file and one compiled example assembly.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NBusiness.Tests
+{
+    /// <summary>
+    /// The example entities (example/Shop/Shop.es), compiled once into the test folder so that
+    /// they load by the name "Shop", and the example database (example/Web/Shop.sql).
+    /// </summary>
+    static class ShopExample
+    {
+        public static readonly string Root = FindRoot();
+        static Assembly _assembly;
+
+        static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "example")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+
+        public static Assembly Assembly
+        {
+            get
+            {
+                if (_assembly == null)
+                {
+                    EntityCompilerParameters parameters = new EntityCompilerParameters();
+                    parameters.OutputAssembly = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Shop.dll");
+                    parameters.ReferencedAssemblies.Add(typeof(EntityBase).Assembly.Location);
+                    EntityResourceFile file = new EntityResourceFile();
+                    file.FileName = Path.Combine(Root, "example/Shop/Shop.es");
+                    CompilerResults results = new ESharpProvider().CompileAssemblyFromFiles(parameters, new[] { file });
+                    Assert.Empty(results.Errors);
+                    _assembly = Assembly.Load("Shop");
+                }
+                return _assembly;
+            }
+        }
+
+        public static dynamic New(string typeName)
+        {
+            return Activator.CreateInstance(Assembly.GetType("Shop." + typeName));
+        }
+
+        public static dynamic Fetch(string collectionName)
+        {
+            dynamic collection = New(collectionName);
+            collection.Fetch();
+            return collection;
+        }
+
+        /// <summary>
+        /// Lays the database named by the NBusiness connection string anew from Shop.sql.
+        /// </summary>
+        public static void ResetDatabase()
+        {
+            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["NBusiness"];
+            File.Delete("nbusiness-tests.db");
+            using (DbConnection connection = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection())
+            {
+                connection.ConnectionString = settings.ConnectionString;
+                connection.Open();
+                DbCommand command = connection.CreateCommand();
+                command.CommandText = File.ReadAllText(Path.Combine(Root, "example/Web/Shop.sql"));
+                command.ExecuteNonQuery();
+            }
+        }
+    }
+}
