@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.Common;
 using System.IO;
 using System.Reflection;
+using System.Web.UI;
 using NBusiness.CodeDom.Compiler;
 using NBusiness.Data;
 using NBusiness.ESharp.Compiler;
@@ -60,6 +61,20 @@ namespace NBusiness.Tests
             dynamic collection = New(collectionName);
             collection.Fetch();
             return collection;
+        }
+
+        /// <summary>
+        /// Makes a page the way the example's host does. Unhosted, Mono's System.Web puts in place
+        /// of the test's App.config a configuration system that reads only the machine's files, so
+        /// the test's one is put back.
+        /// </summary>
+        public static Page NewPage()
+        {
+            FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object own = system.GetValue(null);
+            Page page = new Page();
+            system.SetValue(null, own);
+            return page;
         }
 
         /// <summary>

@@ -911,9 +911,8 @@ namespace NBusiness.Data.Web
                 {
                     // PageCount is a ceiling division of the total row count. For example, 23 rows
                     // at PageSize 10 gives 2 + 1 = 3 pages. PageSize must not be zero here.
-                    // PageIndex goes back to 0 because a fresh bind starts at the first page.
+                    // PageIndex stays: the data source has returned the window of that page.
                     PageCount = SelectArguments.TotalRowCount / PageSize + (SelectArguments.TotalRowCount % PageSize == 0 ? 0 : 1);
-                    PageIndex = 0;
                 }
 
             }
@@ -998,7 +997,8 @@ namespace NBusiness.Data.Web
                     errorTable.Rows.Add(row);
                 }
 
-                Controls.Add(errorTable);
+                // Added first, so that a table built after the rest keeps their control IDs.
+                Controls.AddAt(0, errorTable);
             }
         }
 
@@ -1114,9 +1114,9 @@ namespace NBusiness.Data.Web
             {
                 int startAt = 0;
                 int countTo = currentEntities.Count;
-                // In-memory paging applies only when the collection holds at least one full page.
-                // A shorter list is shown whole from index 0.
-                if(AllowPaging && countTo >= PageSize)
+                // In-memory paging applies only when the collection holds more than one page.
+                // A shorter list, such as a page window from the data source, is shown whole from index 0.
+                if(AllowPaging && countTo > PageSize)
                 {
                     // For example, PageIndex 2 with PageSize 10 shows items 20 to 29. The loop's
                     // second bound stops early on a partial last page.
@@ -1684,9 +1684,10 @@ namespace NBusiness.Data.Web
                     }
                     else
                     {
-                        // This stores the broken rules and does not rebuild. The next
-                        // child-control build shows them above the table.
+                        // This stores the broken rules and does not rebuild. The error table is
+                        // put above the table that is already built.
                         _brokenRules = currentEntities[index].BrokenRules;
+                        BuildErrorTable();
                     }
                 }
             }
@@ -1811,6 +1812,7 @@ namespace NBusiness.Data.Web
                     else
                     {
                         _brokenRules = entity.BrokenRules;
+                        BuildErrorTable();
                     }
                 }
             }
@@ -2000,8 +2002,8 @@ namespace NBusiness.Data.Web
                 {
                     PageIndex = index;
             
-                    // Only fetch on paging for a complete base collection
-                    if(CurrentEntities.Count == PageSize)
+                    // Only fetch on paging for a page window of the base collection
+                    if(CurrentEntities.Count <= PageSize)
                     {
                         this.RequiresDataBinding = true;
                     }

@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using NBusiness.Data.Web;
+using Xunit;
+
+namespace NBusiness.Tests
+{
+    public class ScaffoldingTests
+    {
+        /// <summary>
+        /// Gives the test the step that the page runs before rendering: binding when asked to.
+        /// </summary>
+        class PageScaffolding : Scaffolding
+        {
+            public void BindIfAsked()
+            {
+                EnsureDataBound();
+            }
+        }
+
+        readonly PageScaffolding _scaffolding = new PageScaffolding();
+
+        /// <summary>
+        /// The example page (example/Web/Default.aspx) built in code, bound as on its first request.
+        /// </summary>
+        public ScaffoldingTests()
+        {
+            ShopExample.ResetDatabase();
+            ShopExample.Assembly.ToString(); // compiles Shop.dll into the test folder
+            Page page = ShopExample.NewPage();
+            page.EnableEventValidation = false;
+            EntityDataSource dataSource = new EntityDataSource();
+            dataSource.ID = "Customers";
+            dataSource.AssemblyName = "Shop";
+            dataSource.TypeName = "Shop.CustomerCollection";
+            _scaffolding.ID = "Scaffolding";
+            _scaffolding.DataSourceID = "Customers";
+            _scaffolding.AllowPaging = true;
+            _scaffolding.PageSize = 5;
+            page.Controls.Add(dataSource);
+            page.Controls.Add(_scaffolding);
+            _scaffolding.DataBind();
+        }
+
+        static IEnumerable<Control> All(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        void Click(string text, int index = 0)
+        {
+            IPostBackEventHandler button = All(_scaffolding).OfType<LinkButton>().Where(b => b.Text == text).ElementAt(index);
+            button.RaisePostBackEvent("");
+            _scaffolding.BindIfAsked();
+        }
+
+        /// <summary>
+        /// The rendered text of each table row, cells joined by "|", links in [brackets], text boxes in {braces}.
+        /// </summary>
+        string[] Rows()
+        {
+            StringWriter writer = new StringWriter();
+            _scaffolding.RenderControl(new HtmlTextWriter(writer));
+            string html = Regex.Replace(writer.ToString(), "<a [^>]*>([^<]*)</a>", "[$1]");
+            html = Regex.Replace(html, "<input [^>]*value=\"([^\"]*)\"[^>]*>", "{$1}");
+            html = Regex.Replace(html, "<input [^>]*>", "{}");
+            return Regex.Matches(html, "<tr[^>]*>(.*?)</tr>", RegexOptions.Singleline).Cast<Match>()
+                .Select(row => String.Join("|", Regex.Matches(row.Groups[1].Value, "<td[^>]*>(.*?)</td>", RegexOptions.Singleline)
+                    .Cast<Match>().Select(cell => Regex.Replace(cell.Groups[1].Value, "<[^>]+>", "").Trim())))
+                .ToArray();
+        }
+
+        [Fact]
+        public void RendersFieldsRowsAddRowAndPager()
+        {
+            Assert.Equal(new[]
+            {
+                "Id|Name",
+                "1|Ada Lovelace|[Orders]|[Edit]|[Delete]",
+                "2|Alan Turing|[Orders]|[Edit]|[Delete]",
+                "3|Grace Hopper|[Orders]|[Edit]|[Delete]",
+                "4|Edsger Dijkstra|[Orders]|[Edit]|[Delete]",
+                "5|Donald Knuth|[Orders]|[Edit]|[Delete]",
+                "|{}|[Add]",
+                "1|[2]|[3]",
+            }, Rows());
+        }
+
+        [Fact]
+        public void PagerFetchesTheWindowOfEachPage()
+        {
+            Click("2");
+            Assert.Equal("6|Barbara Liskov|[Orders]|[Edit]|[Delete]", Rows()[1]);
+            Assert.Equal("[1]|2|[3]", Rows().Last());
+            Click("3");
+            Assert.Equal(new[] { "Id|Name", "11|Dennis Ritchie|[Orders]|[Edit]|[Delete]", "12|Margaret Hamilton|[Orders]|[Edit]|[Delete]", "|{}|[Add]", "[1]|[2]|3" }, Rows());
+            Click("1");
+            Assert.Equal("1|Ada Lovelace|[Orders]|[Edit]|[Delete]", Rows()[1]);
+        }
+
+        [Fact]
+        public void EditUpdatesAndCancelLeavesTheEntity()
+        {
+            Click("Edit", 1);
+            Assert.Equal("2|{Alan Turing}|[Orders]|[Update]|[Cancel]", Rows()[2]);
+            All(_scaffolding).OfType<TextBox>().First().Text = "Alan M. Turing";
+            Click("Update");
+            Assert.Equal("2|Alan M. Turing|[Orders]|[Edit]|[Delete]", Rows()[2]);
+            Assert.Equal("Alan M. Turing", ShopExample.Fetch("CustomerCollection")[1].Name);
+
+            Click("Edit", 2);
+            Click("Cancel");
+            Assert.Equal("3|Grace Hopper|[Orders]|[Edit]|[Delete]", Rows()[3]);
+        }
+
+        [Fact]
+        public void AddSavesOrShowsWhatIsWrong()
+        {
+            Click("Add");
+            Assert.Equal("* A value is required : Name", Rows()[0]);
+            Assert.Equal(12, ShopExample.Fetch("CustomerCollection").Count);
+
+            All(_scaffolding).OfType<TextBox>().Last().Text = "Tim Berners-Lee";
+            Click("Add");
+            Assert.Equal("Tim Berners-Lee", ShopExample.Fetch("CustomerCollection")[12].Name);
+            Assert.Equal(13, ShopExample.Fetch("CustomerCollection")[12].Id);
+
+            Click("Orders");
+            TextBox[] boxes = All(_scaffolding).OfType<TextBox>().ToArray();
+            boxes[0].Text = "1";
+            boxes[1].Text = "Lamp";
+            boxes[2].Text = "cheap";
+            Click("Add");
+            Assert.Equal(System.Drawing.Color.FromArgb(253, 186, 186), ((TableCell)boxes[2].Parent).BackColor);
+            Assert.Equal(2, ShopExample.Fetch("CustomerCollection")[0].Orders.Count);
+        }
+
+        [Fact]
+        public void DrillsIntoARelationshipAndBack()
+        {
+            Click("Orders");
+            Assert.Equal(new[]
+            {
+                "Showing:|[0].Orders|[Back]",
+                "Id|CustomerId|Product|Total",
+                "1|1|Difference engine|120.5|[Edit]|[Delete]",
+                "2|1|Punched cards|9.95|[Edit]|[Delete]",
+                "|{}|{}|{}|[Add]",
+            }, Rows());
+            Click("Back");
+            Assert.Equal("1|Ada Lovelace|[Orders]|[Edit]|[Delete]", Rows()[1]);
+        }
+
+        [Fact]
+        public void DeleteRemovesTheRow()
+        {
+            Click("Delete", 1);
+            Assert.Equal("3|Grace Hopper|[Orders]|[Edit]|[Delete]", Rows()[2]);
+            Assert.Equal(11, ShopExample.Fetch("CustomerCollection").Count);
+        }
+    }
+}
