@@ -997,7 +997,8 @@ namespace NBusiness.Data.Web
                     errorTable.Rows.Add(row);
                 }
 
-                // Added first, so that a table built after the rest keeps their control IDs.
+                // Put above the rest. Built after them, by a failed add or update, it leaves their
+                // control IDs as the next postback rebuilds them.
                 Controls.AddAt(0, errorTable);
             }
         }
