@@ -14,7 +14,7 @@ namespace NBusiness.Tests
     {
         public EntityTests()
         {
-            ShopExample.ResetDatabase();
+            ShopExample.Prepare();
         }
 
         [Fact]

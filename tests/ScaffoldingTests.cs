@@ -30,8 +30,7 @@ namespace NBusiness.Tests
         /// </summary>
         public ScaffoldingTests()
         {
-            ShopExample.ResetDatabase();
-            ShopExample.Assembly.ToString(); // compiles Shop.dll into the test folder
+            ShopExample.Prepare();
             Page page = ShopExample.NewPage();
             page.EnableEventValidation = false;
             EntityDataSource dataSource = new EntityDataSource();

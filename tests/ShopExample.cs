@@ -78,10 +78,12 @@ namespace NBusiness.Tests
         }
 
         /// <summary>
-        /// Lays the database named by the NBusiness connection string anew from Shop.sql.
+        /// Compiles the entities when they are not yet, and lays the database named by the
+        /// NBusiness connection string anew from Shop.sql.
         /// </summary>
-        public static void ResetDatabase()
+        public static void Prepare()
         {
+            Assert.NotNull(Assembly);
             ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["NBusiness"];
             File.Delete("nbusiness-tests.db");
             using (DbConnection connection = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection())
