@@ -222,7 +222,7 @@ namespace NBusiness.Data
             return String.Join(separator, names.ToArray());
         }
 
-        private static List<PropertyInfo> Columns(Type type, bool? keys)
+        internal static List<PropertyInfo> Columns(Type type, bool? keys)
         {
             List<PropertyInfo> columns = new List<PropertyInfo>();
             foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
@@ -237,7 +237,10 @@ namespace NBusiness.Data
             return columns;
         }
 
-        private static DataObjectFieldAttribute Field(PropertyInfo property)
+        /// <summary>
+        /// The property's [DataObjectField]; without one, a nullable column that is no key.
+        /// </summary>
+        internal static DataObjectFieldAttribute Field(PropertyInfo property)
         {
             object[] attrs = property.GetCustomAttributes(typeof(DataObjectFieldAttribute), false);
             return attrs.Length > 0 ? (DataObjectFieldAttribute)attrs[0] : new DataObjectFieldAttribute(false, false, true);

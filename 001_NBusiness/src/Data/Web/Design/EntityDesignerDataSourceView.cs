@@ -32,19 +32,13 @@ namespace NBusiness.Data.Web.Design {
                 Type entityType = type.BaseType.GetGenericArguments()[0];
                 DataTable table = new DataTable(entityType.Name);
                 List<DataColumn> keys = new List<DataColumn>();
-                foreach (PropertyInfo prop in entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)) {
-                    object[] bindableAttributes = prop.GetCustomAttributes(typeof(BindableAttribute), false);
-                    if (bindableAttributes.Length > 0 && (bindableAttributes[0] as BindableAttribute).Bindable) {
-                        DataColumn column = table.Columns.Add(prop.Name, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
-                        object[] attrs = prop.GetCustomAttributes(typeof(DataObjectFieldAttribute), false);
-                        if (attrs.Length > 0) {
-                            DataObjectFieldAttribute field = (DataObjectFieldAttribute)attrs[0];
-                            column.AllowDBNull = field.IsNullable;
-                            column.AutoIncrement = field.IsIdentity;
-                            if (field.PrimaryKey)
-                                keys.Add(column);
-                        }
-                    }
+                foreach (PropertyInfo prop in EntityBase.Columns(entityType, null)) {
+                    DataColumn column = table.Columns.Add(prop.Name, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
+                    DataObjectFieldAttribute field = EntityBase.Field(prop);
+                    column.AllowDBNull = field.IsNullable;
+                    column.AutoIncrement = field.IsIdentity;
+                    if (field.PrimaryKey)
+                        keys.Add(column);
                 }
                 table.PrimaryKey = keys.ToArray();
                 return new DataSetViewSchema(table);
