@@ -90,7 +90,6 @@ namespace NBusiness.Data
                 if (_isDeleted)
                 {
                     command.CommandText = "DELETE FROM " + table + " WHERE " + ColumnList(GetType(), "[{0}] = @{0}", " AND ", true);
-                    _isNew = true;
                 }
                 else if (_isNew)
                 {
@@ -107,7 +106,6 @@ namespace NBusiness.Data
                     }
                     command.CommandText = "INSERT INTO " + table + " (" + ColumnList(GetType(), "[{0}]", ", ") +
                         ") VALUES (" + ColumnList(GetType(), "@{0}", ", ") + ")";
-                    _isNew = false;
                 }
                 else
                 {
@@ -121,6 +119,8 @@ namespace NBusiness.Data
                 }
                 command.ExecuteNonQuery();
             }
+            // Only a saved change moves the state: a deleted row is gone, an inserted one is there.
+            _isNew = _isDeleted;
         }
 
         /// <summary>
