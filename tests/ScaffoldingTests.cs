@@ -156,6 +156,19 @@ namespace NBusiness.Tests
         }
 
         [Fact]
+        public void AddInADrillDownFromALaterPageKeepsItsEntity()
+        {
+            Click("2");
+            Click("Orders");
+            TextBox[] boxes = All(_scaffolding).OfType<TextBox>().ToArray();
+            boxes[0].Text = "6";
+            boxes[1].Text = "Liskov book";
+            boxes[2].Text = "30";
+            Click("Add");
+            Assert.Equal(new[] { "4|6|Liskov book|30|[Edit]|[Delete]", "|{}|{}|{}|[Add]" }, Rows().Skip(2));
+        }
+
+        [Fact]
         public void DeleteRemovesTheRow()
         {
             Click("Delete", 1);

@@ -888,7 +888,10 @@ namespace NBusiness.Data.Web
             {
                 dataSource.RetrieveTotalRowCount = true;
                 dataSource.MaximumRows = PageSize;
-                dataSource.StartRowIndex = PageSize * PageIndex;
+                // Inside a drill-down PageIndex pages the related collection, so the source is
+                // asked again for the base page that the path's first index points into.
+                object basePageIndex = ViewState[ID + "_BasePageIndex"];
+                dataSource.StartRowIndex = PageSize * (String.IsNullOrEmpty(ReflectionPath) || basePageIndex == null ? PageIndex : (int)basePageIndex);
             }
 
             return dataSource;
@@ -1948,12 +1951,17 @@ namespace NBusiness.Data.Web
             EntityBase entity = FindEntity(keys);
 
             IEntityCollection currentEntities = CurrentEntities;
-            // The index is taken from the whole current collection, not the page, so the path
-            // stays correct under paging.
+            // The index is taken from the whole current collection, not the page. For a paging
+            // data source that collection is the window of the base page, which a rebind asks for
+            // again, so the path stays correct under paging.
             int indexer = currentEntities.IndexOf(entity);
 
             if(entity != null)
             {
+                if(String.IsNullOrEmpty(ReflectionPath))
+                {
+                    ViewState[ID + "_BasePageIndex"] = PageIndex;
+                }
                 // Restart paging
                 PageIndex = 0;
                 string reflectionPath = ReflectionPath;
