@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Web.UI;
 using NBusiness.Data;
 using NBusiness.Data.Web;
@@ -66,11 +64,7 @@ namespace NBusiness.Tests
         public void EqualsByKeyAcrossSerialization()
         {
             dynamic customers = ShopExample.Fetch("CustomerCollection");
-            BinaryFormatter formatter = new BinaryFormatter();
-            MemoryStream stream = new MemoryStream();
-            formatter.Serialize(stream, customers[2]);
-            stream.Position = 0;
-            object copy = formatter.Deserialize(stream);
+            object copy = ExceptionTests.RoundTrip((object)customers[2]);
 
             Assert.True(copy.Equals(customers[2]));
             Assert.Equal(customers[2].GetHashCode(), copy.GetHashCode());

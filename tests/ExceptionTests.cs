@@ -11,7 +11,7 @@ namespace NBusiness.Tests
 {
     public class ExceptionTests
     {
-        static T RoundTrip<T>(T value)
+        internal static T RoundTrip<T>(T value)
         {
             BinaryFormatter formatter = new BinaryFormatter();
             MemoryStream stream = new MemoryStream();
