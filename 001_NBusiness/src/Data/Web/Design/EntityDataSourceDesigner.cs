@@ -89,17 +89,18 @@ namespace NBusiness.Data.Web.Design {
             // both properties untouched.
             if (configForm.ShowDialog() == DialogResult.OK && configForm.SelectedType != null) {
                 // The old values are read before assignment so the change notifications below can
-                // report both the previous and the new value.
+                // report both the previous and the new value. The changing notifications go out
+                // before the control's properties change.
                 string oldAssemblyName = AssemblyName;
                 string oldTypeName = TypeName;
-                AssemblyName = configForm.SelectedType.Assembly.FullName;
-                TypeName = configForm.SelectedType.ToString();
-                PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(configForm.SelectedType);
+                PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(_control);
                 PropertyDescriptor propertyTypeName = properties.Find("TypeName", false);
                 RaiseComponentChanging(propertyTypeName);
-                RaiseComponentChanged(propertyTypeName, oldTypeName, TypeName);
                 PropertyDescriptor propertyAssemblyName = properties.Find("AssemblyName", false);
                 RaiseComponentChanging(propertyAssemblyName);
+                AssemblyName = configForm.SelectedType.Assembly.FullName;
+                TypeName = configForm.SelectedType.ToString();
+                RaiseComponentChanged(propertyTypeName, oldTypeName, TypeName);
                 RaiseComponentChanged(propertyAssemblyName, oldAssemblyName, AssemblyName);
             }
         }
