@@ -103,26 +103,28 @@ namespace NBusiness.MSBuild {
     /// </summary>
     private void RunVisualStudioSetup() {
       try {
-        RegistryKey key = 
-          Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_VsIdeKey);
-        // A missing key or InstallDir value makes this throw. The catch below shows it and lets
-        // the install finish.
-        string path = (string)key.GetValue("InstallDir");
-        Process proc = new Process();
-        proc.StartInfo.FileName =
-          Path.GetFullPath(
-            Path.Combine(path, "devenv.exe"));
-        proc.StartInfo.Arguments = " /setup";
-        proc.StartInfo.CreateNoWindow = true;
-        proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-        // On Windows NT version 6 or later, "runas" asks for elevation before devenv starts.
-        if (IsVista)
-          proc.StartInfo.Verb = "runas";
-        proc.Start();
-        Context.LogMessage("Refreshing visual studio packages...");
-        // Int32.MaxValue milliseconds is about 24.8 days, so this effectively waits until devenv
-        // exits.
-        proc.WaitForExit(Int32.MaxValue);
+        string path;
+        using (RegistryKey key = 
+          Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_VsIdeKey))
+          // A missing key or InstallDir value makes this throw. The catch below shows it and lets
+          // the install finish.
+          path = (string)key.GetValue("InstallDir");
+        using (Process proc = new Process()) {
+          proc.StartInfo.FileName =
+            Path.GetFullPath(
+              Path.Combine(path, "devenv.exe"));
+          proc.StartInfo.Arguments = " /setup";
+          proc.StartInfo.CreateNoWindow = true;
+          proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+          // On Windows NT version 6 or later, "runas" asks for elevation before devenv starts.
+          if (IsVista)
+            proc.StartInfo.Verb = "runas";
+          proc.Start();
+          Context.LogMessage("Refreshing visual studio packages...");
+          // Int32.MaxValue milliseconds is about 24.8 days, so this effectively waits until devenv
+          // exits.
+          proc.WaitForExit(Int32.MaxValue);
+        }
       }
       catch (Exception ex) {
         MessageBox.Show(ex.ToString());
