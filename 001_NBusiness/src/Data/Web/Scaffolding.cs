@@ -812,7 +812,7 @@ namespace NBusiness.Data.Web
         /// <summary>
         /// The maximum number of pager elements visible at one time
         /// </summary>
-        [Category("Paging"), DefaultValue(10), PersistenceMode(PersistenceMode.Attribute)]
+        [Category("Paging"), DefaultValue(8), PersistenceMode(PersistenceMode.Attribute)]
         public int PageWindow
         {
             get
@@ -825,8 +825,8 @@ namespace NBusiness.Data.Web
             }
         }
         /// <summary>
-        /// The field starts at 8 even though DefaultValue says 10. The designer compares against 10
-        /// when it decides whether to persist the attribute.
+        /// The field starts at 8, as DefaultValue says. The designer compares against 8 when it
+        /// decides whether to persist the attribute.
         /// </summary>
         int _pageWindow = 8;
 
