@@ -169,6 +169,19 @@ namespace NBusiness.Tests
         }
 
         [Fact]
+        public void UpdateWithAValueThatDoesNotConvertSavesNothing()
+        {
+            Click("Orders");
+            Click("Edit");
+            TextBox[] boxes = All(_scaffolding).OfType<TextBox>().ToArray();
+            boxes[0].Text = "99999999999";
+            boxes[1].Text = "Analytical engine";
+            Click("Update");
+            Assert.Equal(System.Drawing.Color.FromArgb(253, 186, 186), ((TableCell)boxes[0].Parent).BackColor);
+            Assert.Equal("Difference engine", ShopExample.Fetch("CustomerCollection")[0].Orders[0].Product);
+        }
+
+        [Fact]
         public void DeleteRemovesTheRow()
         {
             Click("Delete", 1);

@@ -1677,10 +1677,11 @@ namespace NBusiness.Data.Web
                 if(index > -1)
                 {
                     // Typed values are copied onto the collection entity before it is validated.
-                    // An invalid entity keeps those values in memory.
-                    DatabindRowToEntity(row, currentEntities[index]);
+                    // An invalid entity, or one with a value that did not convert, keeps those
+                    // values in memory and is not saved.
+                    bool converted = DatabindRowToEntity(row, currentEntities[index]);
 
-                    if(currentEntities[index].IsValid)
+                    if(converted && currentEntities[index].IsValid)
                     {
                         currentEntities[index].Save();
                         EditItem = null;
@@ -1742,6 +1743,7 @@ namespace NBusiness.Data.Web
 
                             // Conversion errors are caught so one bad field does not abort the
                             // others. Other exception types still propagate.
+                            bool converted = true;
                             try
                             {
                                 object toSet = Convert.ChangeType(text, pType);
@@ -1749,15 +1751,20 @@ namespace NBusiness.Data.Web
                             }
                             catch(InvalidCastException)
                             {
-                                ret = false;
+                                converted = false;
                             }
                             catch(FormatException)
                             {
-                                ret = false;
+                                converted = false;
+                            }
+                            catch(OverflowException)
+                            {
+                                converted = false;
                             }
 
-                            if(!ret)
+                            if(!converted)
                             {
+                                ret = false;
                                 // The failing cell is highlighted with the error styling. This
                                 // changes the row that is already built, so it shows only if the
                                 // row is not rebuilt afterwards.
