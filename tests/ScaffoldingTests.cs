@@ -23,7 +23,7 @@ namespace NBusiness.Tests
             }
         }
 
-        readonly PageScaffolding _scaffolding = new PageScaffolding();
+        PageScaffolding _scaffolding;
 
         /// <summary>
         /// The example page (example/Web/Default.aspx) built in code, bound as on its first request.
@@ -31,17 +31,31 @@ namespace NBusiness.Tests
         public ScaffoldingTests()
         {
             ShopExample.Prepare();
+            Show("Shop", "Shop.CustomerCollection");
+        }
+
+        /// <summary>
+        /// Binds a new scaffolding to an EntityDataSource of the type or, without a type name, to the
+        /// collection given as its DataSource.
+        /// </summary>
+        void Show(string assemblyName, string typeName, object collection = null)
+        {
             Page page = ShopExample.NewPage();
             page.EnableEventValidation = false;
-            EntityDataSource dataSource = new EntityDataSource();
-            dataSource.ID = "Customers";
-            dataSource.AssemblyName = "Shop";
-            dataSource.TypeName = "Shop.CustomerCollection";
+            _scaffolding = new PageScaffolding();
             _scaffolding.ID = "Scaffolding";
-            _scaffolding.DataSourceID = "Customers";
             _scaffolding.AllowPaging = true;
             _scaffolding.PageSize = 5;
-            page.Controls.Add(dataSource);
+            if (typeName != null)
+            {
+                EntityDataSource dataSource = new EntityDataSource();
+                dataSource.ID = "Entities";
+                dataSource.AssemblyName = assemblyName;
+                dataSource.TypeName = typeName;
+                page.Controls.Add(dataSource);
+                _scaffolding.DataSourceID = "Entities";
+            }
+            _scaffolding.DataSource = collection;
             page.Controls.Add(_scaffolding);
             _scaffolding.DataBind();
         }
@@ -166,6 +180,15 @@ namespace NBusiness.Tests
             boxes[2].Text = "30";
             Click("Add");
             Assert.Equal(new[] { "4|6|Liskov book|30|[Edit]|[Delete]", "|{}|{}|{}|[Add]" }, Rows().Skip(2));
+        }
+
+        [Fact]
+        public void BoundWithoutAnEntityDataSourcePagesInMemory()
+        {
+            Show(null, null, ShopExample.Fetch("CustomerCollection"));
+            Assert.Equal("1|[2]|[3]", Rows().Last());
+            Click("3");
+            Assert.Equal(new[] { "", "11|Dennis Ritchie|[Orders]|[Edit]|[Delete]", "12|Margaret Hamilton|[Orders]|[Edit]|[Delete]", "Items of this type cannot be added.", "[1]|[2]|3" }, Rows());
         }
 
         [Fact]

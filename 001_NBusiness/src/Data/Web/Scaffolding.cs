@@ -763,8 +763,9 @@ namespace NBusiness.Data.Web
 
                 // At this point we may have navigated to the base root itself or a target.
                 // If the last element of the reflection path is a collection we need
-                // to get the generic type of the collection.
-                if(typeof(IEntityCollection).IsAssignableFrom(retval.BaseType))
+                // to get the generic type of the collection. Without an EntityDataSource
+                // there is no type.
+                if(retval != null && typeof(IEntityCollection).IsAssignableFrom(retval.BaseType))
                 {
                     retval = retval.BaseType.GetGenericArguments()[0];
                 }
@@ -916,6 +917,11 @@ namespace NBusiness.Data.Web
                     // at PageSize 10 gives 2 + 1 = 3 pages. PageSize must not be zero here.
                     // PageIndex stays: the data source has returned the window of that page.
                     PageCount = SelectArguments.TotalRowCount / PageSize + (SelectArguments.TotalRowCount % PageSize == 0 ? 0 : 1);
+                }
+                else if(AllowPaging)
+                {
+                    // A source that cannot page returns the whole collection, which BuildRows pages.
+                    PageCount = BaseItem.Count / PageSize + (BaseItem.Count % PageSize == 0 ? 0 : 1);
                 }
 
             }
@@ -1087,7 +1093,8 @@ namespace NBusiness.Data.Web
                 row.BorderWidth = new Unit("1px");
             }
             
-            foreach(PropertyInfo prop in currentEntityType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            // An unknown type leaves the header row empty.
+            foreach(PropertyInfo prop in currentEntityType == null ? new PropertyInfo[0] : currentEntityType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 object[] bindableAttributes = prop.GetCustomAttributes(typeof(BindableAttribute), false);
                 if(bindableAttributes.Length > 0 && (bindableAttributes[0] as BindableAttribute).Bindable)
