@@ -1,15 +1,34 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using NBusiness.Data;
 using NBusiness.Data.Web;
 using Xunit;
 
 namespace NBusiness.Tests
 {
+    /// <summary>
+    /// An order line: a key of two columns, and a public property that is no column before the columns.
+    /// </summary>
+    [Serializable]
+    public class Line : EntityBase
+    {
+        public string Title { get { return Product + " " + Number; } }
+        [Bindable(true), DataObjectField(true)] public int OrderId { get; set; }
+        [Bindable(true), DataObjectField(true)] public int Number { get; set; }
+        [Bindable(true)] public string Product { get; set; }
+    }
+
+    [Serializable]
+    public class LineCollection : EntityCollection<Line>
+    {
+    }
+
     public class ScaffoldingTests
     {
         /// <summary>
@@ -189,6 +208,20 @@ namespace NBusiness.Tests
             Assert.Equal("1|[2]|[3]", Rows().Last());
             Click("3");
             Assert.Equal(new[] { "", "11|Dennis Ritchie|[Orders]|[Edit]|[Delete]", "12|Margaret Hamilton|[Orders]|[Edit]|[Delete]", "Items of this type cannot be added.", "[1]|[2]|3" }, Rows());
+        }
+
+        [Fact]
+        public void EditFindsTheEntityByAllItsKeysAndUpdatesItsColumns()
+        {
+            ShopExample.Prepare(@"
+                CREATE TABLE [Line] ([OrderId] INTEGER, [Number] INTEGER, [Product] TEXT, PRIMARY KEY ([OrderId], [Number]));
+                INSERT INTO [Line] VALUES (1, 1, 'Gear'), (1, 2, 'Axle'), (2, 1, 'Crank');");
+            Show("NBusiness.Tests", "NBusiness.Tests.LineCollection");
+            Click("Edit");
+            Assert.Equal(new[] { "1|1|{Gear}|[Update]|[Cancel]", "1|2|Axle|[Edit]|[Delete]", "2|1|Crank|[Edit]|[Delete]" }, Rows().Skip(1).Take(3));
+            All(_scaffolding).OfType<TextBox>().First().Text = "Cog";
+            Click("Update");
+            Assert.Equal("1|1|Cog|[Edit]|[Delete]", Rows()[1]);
         }
 
         [Fact]

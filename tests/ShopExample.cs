@@ -79,9 +79,9 @@ namespace NBusiness.Tests
 
         /// <summary>
         /// Compiles the entities when they are not yet, and lays the database named by the
-        /// NBusiness connection string anew from Shop.sql.
+        /// NBusiness connection string anew from Shop.sql and the SQL given.
         /// </summary>
-        public static void Prepare()
+        public static void Prepare(string sql = "")
         {
             Assert.NotNull(Assembly);
             ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["NBusiness"];
@@ -91,7 +91,7 @@ namespace NBusiness.Tests
                 connection.ConnectionString = settings.ConnectionString;
                 connection.Open();
                 DbCommand command = connection.CreateCommand();
-                command.CommandText = File.ReadAllText(Path.Combine(Root, "example/Web/Shop.sql"));
+                command.CommandText = File.ReadAllText(Path.Combine(Root, "example/Web/Shop.sql")) + sql;
                 command.ExecuteNonQuery();
             }
         }

@@ -1717,9 +1717,11 @@ namespace NBusiness.Data.Web
             Dictionary<string, string> keys = new Dictionary<string, string>();
             bool ret = true;
 
-            // row.Controls[j] is reached by the property's position. This relies on the row
-            // holding one cell per public property, in the same order, for every property up to j.
+            // row.Controls[column] is reached by the bindable property's position. This relies on
+            // the row holding one cell per bindable property, in the same order, before its other
+            // cells.
             PropertyInfo[] properties = entity.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            int column = 0;
             for(int j = 0; j < properties.Length; j++)
             {
                 object[] bindableAttributes = properties[j].GetCustomAttributes(typeof(BindableAttribute), false);
@@ -1732,9 +1734,9 @@ namespace NBusiness.Data.Web
                     if(isPrimaryKey == false)
                     {
                         string text = null;
-                        if(row.Controls[j].Controls[0] is TextBox)
+                        if(row.Controls[column].Controls[0] is TextBox)
                         {
-                            text = (row.Controls[j].Controls[0] as TextBox).Text;
+                            text = (row.Controls[column].Controls[0] as TextBox).Text;
                         }
 
                         // An empty box leaves the property unchanged rather than clearing it.
@@ -1775,7 +1777,7 @@ namespace NBusiness.Data.Web
                                 // The failing cell is highlighted with the error styling. This
                                 // changes the row that is already built, so it shows only if the
                                 // row is not rebuilt afterwards.
-                                TableCell cell = row.Controls[j] as TableCell;
+                                TableCell cell = row.Controls[column] as TableCell;
                                 if(!String.IsNullOrEmpty(ErrorTableCssClass))
                                 {
                                     cell.CssClass = ErrorTableCssClass;
@@ -1790,6 +1792,7 @@ namespace NBusiness.Data.Web
                             }
                         }
                     }
+                    column++;
                 }
             }
 
@@ -1903,6 +1906,11 @@ namespace NBusiness.Data.Web
                             // becomes 5 for an int key.
                             object castValue = Convert.ChangeType(arg, value.GetType());
                             match = value != null && castValue != null && value.Equals(castValue);
+                            // Every key must match, so the first that differs rules the entity out.
+                            if(!match)
+                            {
+                                break;
+                            }
                         }
                     }
                     // The match test does not stop at the first hit, so if several entities match,
