@@ -560,23 +560,23 @@ namespace NBusiness.Data.Web
         /// </summary>
         Color _errorTableBorderColor = Color.FromArgb(216, 9, 9),
             _errorTableBackgroundColor = Color.FromArgb(253, 186, 186),
-            _navigateBorderColor = Hex2,
-            _navigateBackgroundColor = Hex3,
-            _headerBorderColor = Hex4,
-            _headerBackgroundColor = Hex5,
-            _rowBorderColor = Hex3,
-            _rowBackgroundColor = Hex3,
-            _alternatingRowBorderColor = Hex1,
-            _alternatingRowBackgroundColor = Hex1,
-            _commandButtonBorderColor = Hex4,
-            _commandButtonBackgroundColor = Hex3,
-            _relationshipBorderColor = Hex4,
-            _relationshipBackgroundColor = Hex3,
-            _editRowBorderColor = Hex6,
-            _editRowBackgroundColor = Hex5,
-            _addRowBorderColor = Hex4,
-            _addRowBackgroundColor = Hex5,
-            _pagerBorderColor = Hex6;
+            _navigateBorderColor = DeepBlue,
+            _navigateBackgroundColor = Cream,
+            _headerBorderColor = NightBlue,
+            _headerBackgroundColor = PaleBlue,
+            _rowBorderColor = Cream,
+            _rowBackgroundColor = Cream,
+            _alternatingRowBorderColor = MidBlue,
+            _alternatingRowBackgroundColor = MidBlue,
+            _commandButtonBorderColor = NightBlue,
+            _commandButtonBackgroundColor = Cream,
+            _relationshipBorderColor = NightBlue,
+            _relationshipBackgroundColor = Cream,
+            _editRowBorderColor = Color.Black,
+            _editRowBackgroundColor = PaleBlue,
+            _addRowBorderColor = NightBlue,
+            _addRowBackgroundColor = PaleBlue,
+            _pagerBorderColor = Color.Black;
 
         string _errorTableCssClass,
             _navigateCssClass,
@@ -597,12 +597,11 @@ namespace NBusiness.Data.Web
         /// <summary>
         /// These are shared default colours, reused across several parts of the table.
         /// </summary>
-        static Color Hex1 = System.Drawing.Color.FromArgb(0x5c, 0x93, 0xce);
-        static Color Hex2 = System.Drawing.Color.FromArgb(0x03, 0x34, 0x66);
-        static Color Hex3 = System.Drawing.Color.FromArgb(0xf0, 0xf0, 0xe0);
-        static Color Hex4 = System.Drawing.Color.FromArgb(0x15, 0x1f, 0x44);
-        static Color Hex5 = System.Drawing.Color.FromArgb(0x90, 0xaa, 0xd1);
-        static Color Hex6 = System.Drawing.Color.Black;
+        static Color MidBlue = System.Drawing.Color.FromArgb(0x5c, 0x93, 0xce);
+        static Color DeepBlue = System.Drawing.Color.FromArgb(0x03, 0x34, 0x66);
+        static Color Cream = System.Drawing.Color.FromArgb(0xf0, 0xf0, 0xe0);
+        static Color NightBlue = System.Drawing.Color.FromArgb(0x15, 0x1f, 0x44);
+        static Color PaleBlue = System.Drawing.Color.FromArgb(0x90, 0xaa, 0xd1);
 
         #endregion
 
@@ -935,8 +934,8 @@ namespace NBusiness.Data.Web
                 // Even though the control runs fine and in production.
                 Label label = new Label();
                 label.Text = "Design time...";
-                label.BorderColor = Hex4;
-                label.BackColor = Hex3;
+                label.BorderColor = NightBlue;
+                label.BackColor = Cream;
 
                 Controls.Add(label);
             }
