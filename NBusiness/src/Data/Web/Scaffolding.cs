@@ -878,7 +878,7 @@ namespace NBusiness.Data.Web
         {
             // This CreateDataSourceSelectArguments() was created to provide row windows to the scaffolding
             // return a DataSourceSelectArguments instance
-            DataSourceSelectArguments dataSource = new DataSourceSelectArguments();
+            DataSourceSelectArguments arguments = new DataSourceSelectArguments();
             DataSourceView view = GetData();
 
             // Paging arguments are only sent when the control allows paging and the view can page.
@@ -886,15 +886,15 @@ namespace NBusiness.Data.Web
             bool needItems = AllowPaging && view.CanPage;
             if(needItems)
             {
-                dataSource.RetrieveTotalRowCount = true;
-                dataSource.MaximumRows = PageSize;
+                arguments.RetrieveTotalRowCount = true;
+                arguments.MaximumRows = PageSize;
                 // Inside a drill-down PageIndex pages the related collection, so the source is
                 // asked again for the base page that the path's first index points into.
                 object basePageIndex = ViewState[ID + "_BasePageIndex"];
-                dataSource.StartRowIndex = PageSize * (String.IsNullOrEmpty(ReflectionPath) || basePageIndex == null ? PageIndex : (int)basePageIndex);
+                arguments.StartRowIndex = PageSize * (String.IsNullOrEmpty(ReflectionPath) || basePageIndex == null ? PageIndex : (int)basePageIndex);
             }
 
-            return dataSource;
+            return arguments;
         }
         
         /// <summary>
@@ -1205,7 +1205,7 @@ namespace NBusiness.Data.Web
                             // Only non-key columns of the row being edited become text boxes. Key
                             // columns stay as labels so the identity used in command arguments
                             // cannot change.
-                            if(isPrimaryKey == false && editRow != false)
+                            if(!isPrimaryKey && editRow)
                             {
                                 // value.ToString() needs a non-null property value. A bindable
                                 // property that returns null cannot be rendered here.
@@ -1628,15 +1628,15 @@ namespace NBusiness.Data.Web
 
                 if(pageIndexEnd < PageCount)
                 {
-                    TableCell cellThree = new TableCell();
-                    LinkButton buttonThree = new LinkButton();
-                    buttonThree.Text = "...";
+                    TableCell endCell = new TableCell();
+                    LinkButton endButton = new LinkButton();
+                    endButton.Text = "...";
                     // The trailing ellipsis jumps to the first page after the window, because
                     // pageIndexEnd is exclusive.
-                    buttonThree.CommandArgument = (pageIndexEnd).ToString();
-                    buttonThree.Command += new CommandEventHandler(PageButton_Command);
-                    cellThree.Controls.Add(buttonThree);
-                    pagerRow.Cells.Add(cellThree);
+                    endButton.CommandArgument = pageIndexEnd.ToString();
+                    endButton.Command += new CommandEventHandler(PageButton_Command);
+                    endCell.Controls.Add(endButton);
+                    pagerRow.Cells.Add(endCell);
                 }
             }
         }
@@ -1713,7 +1713,6 @@ namespace NBusiness.Data.Web
         /// <returns>True if data binding succeeded</returns>
         private bool DatabindRowToEntity(TableRow row, EntityBase entity)
         {
-            Dictionary<string, string> keys = new Dictionary<string, string>();
             bool ret = true;
 
             // row.Controls[column] is reached by the bindable property's position. This relies on
