@@ -51,7 +51,7 @@ namespace NBusiness.MSBuild
 				{
 					// Any value other than "VB" falls through to the default and yields CS; a null
 					// value leaves CS as well.
-					switch (partialLanguage.ToString())
+					switch (partialLanguage)
 					{
 						case "CS":
 						default:
@@ -267,7 +267,7 @@ namespace NBusiness.MSBuild
 
 			// The result stays true when there are no results or only warnings; only a non-warning
 			// error sets it to false.
-			bool Success = true;
+			bool success = true;
 			if (results != null)
 			{
 				if (results.Errors.Count > 0)
@@ -299,7 +299,7 @@ namespace NBusiness.MSBuild
 								error.Column,
 								error.ErrorText);
 						}else{
-							Success = false;
+							success = false;
 							Log.LogError(
 								String.Empty,
 								error.ErrorNumber,
@@ -313,10 +313,10 @@ namespace NBusiness.MSBuild
 						}
 					}
 				}else{
-					Success = true;
+					success = true;
 				}
 			}
-			return Success;
+			return success;
 		}
 
 		private System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)

@@ -14,7 +14,7 @@ namespace NBusiness.Data.Web.Design {
         DataSourceControl _control;
         PropertyInfo _typeNameProperty;
         PropertyInfo _assemblyNameProperty;
-        EntityDesignerDataSourceView _View;
+        EntityDesignerDataSourceView _view;
 
         public DataSourceControl Control {
             get {
@@ -70,10 +70,10 @@ namespace NBusiness.Data.Web.Design {
         /// returned for every later name.
         /// </summary>
         public override DesignerDataSourceView GetView(string viewName) {
-            if (_View == null) {
-                _View = new EntityDesignerDataSourceView(this, viewName);
+            if (_view == null) {
+                _view = new EntityDesignerDataSourceView(this, viewName);
             }
-            return _View;
+            return _view;
         }
 
         public override bool CanConfigure {
