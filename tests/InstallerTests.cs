@@ -34,8 +34,8 @@ namespace NBusiness.Tests
         public void InstallSetsTheTargetAndRunsDevenvSetup()
         {
             string work = NewWork();
-            string targets = Run(work, "install", "/opt/nbusiness");
-            Assert.Contains("<NBusinessPath>/opt/nbusiness</NBusinessPath>", targets);
+            string targets = Run(work, "install", "/opt/NBusiness");
+            Assert.Contains("<NBusinessPath>/opt/NBusiness</NBusinessPath>", targets);
             Assert.DoesNotContain("<NBusinessPath>.</NBusinessPath>", targets);
             Assert.Equal(new[] { "/setup" }, File.ReadAllLines(Path.Combine(work, "devenv.args")));
 

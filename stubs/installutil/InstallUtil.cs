@@ -31,6 +31,13 @@ static class InstallUtil
         try
         {
             InstallContext context = new InstallContext(null, parameters.ToArray());
+            // Mono lowercases the values too; the host lowercases only the names.
+            foreach (string parameter in parameters)
+            {
+                int equals = parameter.IndexOf('=');
+                if (equals > 0)
+                    context.Parameters[parameter.Substring(0, equals)] = parameter.Substring(equals + 1);
+            }
             foreach (Type type in Assembly.LoadFrom(assemblyPath).GetTypes())
             {
                 RunInstallerAttribute run = (RunInstallerAttribute)Attribute.GetCustomAttribute(type, typeof(RunInstallerAttribute));
